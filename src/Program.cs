@@ -20,8 +20,9 @@ namespace PelnoVik
     internal class Program
     {
         private const string Version = "1.2.1";
-        private const string Endpoint = "https://inventory-backend.example/functions/v1/inventory-agent";
-        private const string TicketEndpoint = "https://inventory-backend.example/functions/v1/ticket-intake";
+        private static readonly string Backend = Environment.GetEnvironmentVariable("PELNOVIK_BACKEND") ?? "https://inventory-backend.example";
+        private static readonly string Endpoint = Backend + "/functions/v1/inventory-agent";
+        private static readonly string TicketEndpoint = Backend + "/functions/v1/ticket-intake";
         private const string EmbeddedEnrollmentKey = "";
         private static readonly string DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Tortevan", "Agent");
         private static readonly string ConfigPath = Path.Combine(DataDirectory, "agent.dat");
@@ -63,7 +64,7 @@ namespace PelnoVik
         {
             try
             {
-                var executablePath = Process.GetCurrentProcess().MainModule.FileName;
+                var executablePath = Application.ExecutablePath;
                 Process.Start(new ProcessStartInfo(executablePath, "--install-ui")
                 {
                     UseShellExecute = true,
@@ -99,7 +100,7 @@ namespace PelnoVik
             var installDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "PelnoVik");
             Directory.CreateDirectory(installDirectory);
             var installedPath = Path.Combine(installDirectory, "PelnoVik.exe");
-            var currentPath = Process.GetCurrentProcess().MainModule.FileName;
+            var currentPath = Application.ExecutablePath;
             if (!string.Equals(currentPath, installedPath, StringComparison.OrdinalIgnoreCase))
             {
                 File.Copy(currentPath, installedPath, true);
