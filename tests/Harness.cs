@@ -122,10 +122,15 @@ namespace PelnoVik.Tests
             return output.Trim();
         }
 
+        private static string VisibleWindows(string title)
+        {
+            return Xdotool("search --onlyvisible --name \"" + title + "\"");
+        }
+
         protected static string Window(string title)
         {
             var window = "";
-            Until(() => (window = Xdotool("search --onlyvisible --name \"" + title + "\"")) != "", "no window " + title);
+            Until(() => (window = VisibleWindows(title)) != "", "no window " + title);
             return window.Split('\n')[0];
         }
 
@@ -136,7 +141,7 @@ namespace PelnoVik.Tests
             {
                 Xdotool("windowfocus --sync " + window + " key Return");
                 Thread.Sleep(500);
-                return Xdotool("search --onlyvisible --name \"" + title + "\"") == "";
+                return VisibleWindows(title) == "";
             }, "the window " + title + " stayed open");
         }
     }
