@@ -81,6 +81,7 @@ namespace PelnoVik.Tests
             if (backend != null) info.EnvironmentVariables["PELNOVIK_BACKEND"] = backend.Url;
             info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Stubs, "kernel32.so");
+            info.EnvironmentVariables["MONO_THREADS_SUSPEND"] = "hybrid";
             var process = Process.Start(info);
             Started.Add(process);
             return process;
