@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -339,7 +340,7 @@ namespace PelnoVik
             }
             catch { }
             return updates
-                .OrderByDescending(item => item.ContainsKey("installed_on") ? item["installed_on"] : "")
+                .OrderByDescending(item => { DateTime installed; return DateTime.TryParse(item.ContainsKey("installed_on") ? item["installed_on"] : "", CultureInfo.InvariantCulture, DateTimeStyles.None, out installed) ? installed : DateTime.MinValue; })
                 .Take(250)
                 .ToList();
         }
@@ -416,8 +417,9 @@ namespace PelnoVik
                     using (var reader = new StreamReader(error.Response.GetResponseStream()))
                     {
                         var text = reader.ReadToEnd();
-                        var body = Json.Deserialize<Dictionary<string, object>>(text);
-                        if (body.ContainsKey("error")) message = Convert.ToString(body["error"]);
+                        Dictionary<string, object> body = null;
+                        try { body = Json.Deserialize<Dictionary<string, object>>(text); } catch { }
+                        if (body != null && body.ContainsKey("error")) message = Convert.ToString(body["error"]);
                     }
                 }
                 throw new Exception(message);
