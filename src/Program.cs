@@ -219,7 +219,7 @@ namespace PelnoVik
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            using (var form = new TicketForm()) Application.Run(form);
+            using (var form = new TicketForm()) form.ShowDialog();
             return 0;
         }
 

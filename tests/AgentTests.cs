@@ -131,6 +131,10 @@ namespace PelnoVik.Tests
         {
             var backend = new Backend(this);
             RunAgent(backend, "registrar");
+            var cancelled = StartAgent(backend, "--report");
+            Xdotool("mousemove --window " + Window(Form) + " 370 300 click 1");
+            Assert.Equal(0, Finish(cancelled).Item1);
+
             var report = StartAgent(backend, "--report");
             var form = Window(Form);
             Xdotool("mousemove --window " + form + " 100 160 click 1 type abc");
