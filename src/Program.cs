@@ -45,9 +45,9 @@ namespace PelnoVik
                 if (args.Length == 0) return StartElevatedInstall();
                 if (args[0].Equals("--install", StringComparison.OrdinalIgnoreCase)) return Install(args.Length > 1 ? args[1] : null, false);
                 if (args[0].Equals("--install-ui", StringComparison.OrdinalIgnoreCase)) return Install(args.Length > 1 ? args[1] : null, true);
-                if (args.Length > 0 && args[0].Equals("--sync", StringComparison.OrdinalIgnoreCase)) return Sync(false);
-                if (args.Length > 0 && args[0].Equals("--status", StringComparison.OrdinalIgnoreCase)) return ShowStatus();
-                if (args.Length > 0 && args[0].Equals("--report", StringComparison.OrdinalIgnoreCase)) return ReportTicket();
+                if (args[0].Equals("--sync", StringComparison.OrdinalIgnoreCase)) return Sync(false);
+                if (args[0].Equals("--status", StringComparison.OrdinalIgnoreCase)) return ShowStatus();
+                if (args[0].Equals("--report", StringComparison.OrdinalIgnoreCase)) return ReportTicket();
                 return Interactive();
             }
             catch (Exception ex)
